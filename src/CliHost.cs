@@ -155,7 +155,7 @@ EXIT CODES: 0 success, 1 failure/partial, 2 invalid arguments, 130 cancelled
                     // As with status, the first process snapshot is thrown away and the second,
                     // taken 250 ms later, is listed.
                     monitor.CaptureProcesses(); await Task.Delay(250);
-                    var rows = monitor.CaptureProcesses();
+                    var rows = monitor.CaptureProcesses().AsEnumerable();
                     var filter = args.Value("filter");
                     // The filter matches part of the name (ignoring case) or part of the PID, so
                     // "12" matches PID 1234 as well as any name containing "12".

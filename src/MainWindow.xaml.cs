@@ -533,7 +533,7 @@ public partial class MainWindow : Window
             // Uses the cached snapshot when there is one, otherwise captures a fresh one off the
             // UI thread.
             var snapshot=_lastSnapshot??await Task.Run(_monitor.Capture);
-            var result=await _optimizer.AutoOptimizeAsync(snapshot,administratorTrim:true);
+            var result=await _optimizer.AutoOptimizeAsync(snapshot,requestElevation:true);
             Log(result.Title+": "+result.Message);
         }
         finally
@@ -568,7 +568,7 @@ public partial class MainWindow : Window
                 OptimizationProgressText.Text=message;
                 RunAllButton.Content=$"RUNNING {value}/24";
             });
-            var results=await _optimizer.RunAll24Async(progress,administratorTrim:true);
+            var results=await _optimizer.RunAll24Async(progress,requestElevation:true);
             foreach(var r in results)
                 Log($"#{r.Number:00} [{r.State}] {r.Name}: {r.Detail}");
             // Rows marked ACTION are actions and all others are analyses/checks; warning-type

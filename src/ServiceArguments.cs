@@ -4,6 +4,12 @@
  */
 namespace MemoryForgeUltimate;
 
+/// <summary>
+/// Settings of the unattended cleaner: clean when RAM stays at or above Threshold percent for
+/// TriggerSeconds, sampling every IntervalSeconds, at most once per CooldownSeconds.
+/// </summary>
+public sealed record MonitorSettings(double Threshold, int IntervalSeconds, int TriggerSeconds, int CooldownSeconds, bool IncludeCache);
+
 internal static class ServiceArguments
 {
     public static MonitorSettings Parse(string[] args)

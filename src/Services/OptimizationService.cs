@@ -15,6 +15,12 @@ using MemoryForgeUltimate.Models;
 
 namespace MemoryForgeUltimate.Services;
 
+/// <summary>
+/// One row of the 24-stage run: its number, name, a state such as ACTION, ANALYSIS, VERIFIED,
+/// WARNING, NEEDS ADMIN, UNAVAILABLE or FAILED, and what the stage found or did.
+/// </summary>
+public sealed record OptimizationFeatureResult(int Number, string Name, string State, string Detail);
+
 public sealed class OptimizationService
 {
     private readonly MemoryCleanerService _cleaner;

@@ -14,6 +14,24 @@ using MemoryForgeUltimate.Models;
 
 namespace MemoryForgeUltimate.Services;
 
+/// <summary>
+/// One reading from Capture. Percentages run from 0 to 100; CoreCpuPercent is empty when the
+/// per-core counters can't be read.
+/// </summary>
+public sealed record SystemSnapshot(
+    double CpuPercent,
+    double RamPercent,
+    ulong TotalRamBytes,
+    ulong AvailableRamBytes,
+    double DiskUsedPercent,
+    long DiskFreeBytes,
+    long DiskTotalBytes,
+    double DownloadMbps,
+    double UploadMbps,
+    int ProcessCount,
+    TimeSpan Uptime,
+    IReadOnlyList<double> CoreCpuPercent);
+
 public sealed class SystemMonitorService
 {
     /// <summary>
