@@ -17,7 +17,7 @@ public sealed class CleaningProgressOsdWindow : OverlayWindow
 
     public CleaningProgressOsdWindow()
     {
-        Content = Panel(new StackPanel { Children = { _title, _detail, _progress } });
+        Content = Backdrop(new StackPanel { Children = { _title, _detail, _progress } });
         SetPosition("Center");
     }
 

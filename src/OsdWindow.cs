@@ -14,7 +14,7 @@ public sealed class OsdWindow : OverlayWindow
 
     public OsdWindow()
     {
-        Content = Panel(_text);
+        Content = Backdrop(_text);
     }
 
     public void Update(SystemSnapshot snapshot, GpuSnapshot gpu)

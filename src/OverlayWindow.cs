@@ -49,7 +49,7 @@ public abstract class OverlayWindow : Window
     /// <summary>
     /// The dark rounded panel every overlay draws its content on.
     /// </summary>
-    protected static UIElement Panel(UIElement content) => new System.Windows.Controls.Border
+    protected static UIElement Backdrop(UIElement content) => new System.Windows.Controls.Border
     {
         Background = new SolidColorBrush(Color.FromArgb(215, 12, 18, 28)),
         CornerRadius = new CornerRadius(10),

@@ -25,7 +25,7 @@ public sealed class ResourcePetWindow : OverlayWindow
 
     public ResourcePetWindow()
     {
-        Content = new StackPanel { LayoutTransform = _scale, Children = { _image, Panel(_mood) } };
+        Content = new StackPanel { LayoutTransform = _scale, Children = { _image, Backdrop(_mood) } };
         SetPosition("Bottom Right");
         MouseLeftButtonDown += (_, _) => DragMove();
         MouseRightButtonUp += (_, _) => Hide();
