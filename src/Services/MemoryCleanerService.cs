@@ -46,11 +46,11 @@ public sealed class MemoryCleanerService
     public Task<ActionResult> ClearRamAsync(bool cache, bool administratorTrim) => Task.Run(() =>
     {
         // Runs on the thread pool, so overlays on the calling UI thread keep moving.
-        var monitor = new SystemMonitorService();
-        ulong before = monitor.Capture().AvailableRamBytes;
+        ulong before = SystemMonitorService.ReadAvailableRamBytes();
+        bool administrator = IsAdministrator;
         bool success;
         string message;
-        if (cache && administratorTrim && !IsAdministrator)
+        if (cache && administratorTrim && !administrator)
         {
             (success, message) = RunElevatedClean();
         }
@@ -58,11 +58,11 @@ public sealed class MemoryCleanerService
         {
             var (trimmed, skipped) = TrimWorkingSets();
             message = $"Trimmed {trimmed:N0} processes; {skipped:N0} protected or inaccessible processes were skipped.";
-            string? cacheError = !cache ? null : IsAdministrator ? PurgeCache() : "Administrator rights are needed to purge the standby cache: run as Administrator or add --elevate.";
+            string? cacheError = !cache ? null : administrator ? PurgeCache() : "Administrator rights are needed to purge the standby cache: run as Administrator or add --elevate.";
             success = cacheError is null;
             if (cache) message += " " + (cacheError ?? "The system file cache was reduced and the standby list purged.");
         }
-        ulong after = monitor.Capture().AvailableRamBytes;
+        ulong after = SystemMonitorService.ReadAvailableRamBytes();
         // Other programs may allocate during the clean, so a drop counts as no gain.
         long freedMb = after > before ? (long)((after - before) / 1048576) : 0;
         return new ActionResult(success, cache ? "RAM and cache clean" : "RAM clean", message, freedMb);

@@ -89,6 +89,15 @@ public sealed class SystemMonitorService
         return new(cpu, mem.Load, mem.TotalPhys, mem.AvailPhys, diskTotal == 0 ? 0 : (diskTotal-diskFree)*100.0/diskTotal, diskFree, diskTotal, down, up, Process.GetProcesses().Length, TimeSpan.FromMilliseconds(GetTickCount64()), coreCpu);
     }
 
+    /// <summary>
+    /// Available physical RAM alone, for a caller that measures a clean and needs no other reading.
+    /// </summary>
+    internal static ulong ReadAvailableRamBytes()
+    {
+        var mem = new MemoryStatus { Length = (uint)Marshal.SizeOf<MemoryStatus>() }; GlobalMemoryStatusEx(ref mem);
+        return mem.AvailPhys;
+    }
+
     public IReadOnlyList<ProcessRow> CaptureProcesses()
     {
         var now = DateTime.UtcNow; var rows = new List<ProcessRow>(); var seen = new HashSet<int>();
