@@ -320,16 +320,18 @@ EXIT CODES: 0 success, 1 failure/partial, 2 invalid arguments, 130 cancelled
         // day.
         var duration = args.Int("duration", 0, 0, 86400);
         if (duration > 0) stop.CancelAfter(TimeSpan.FromSeconds(duration));
+        // interrupted tells Ctrl+C apart from the duration running out, which also cancels.
+        bool interrupted = false;
         // Setting e.Cancel keeps Ctrl+C from ending the process at once. It cancels the token
         // instead, so the cleaner loop can stop and the finally block can remove this handler.
-        ConsoleCancelEventHandler handler = (_, e) => { e.Cancel = true; stop.Cancel(); };
+        ConsoleCancelEventHandler handler = (_, e) => { e.Cancel = true; interrupted = true; stop.Cancel(); };
         Console.CancelKeyPress += handler;
         try
         {
             await new UnattendedCleaner().RunAsync(settings, output.Text, output.VerboseText, stop.Token, args.Flag("once"));
             return 0;
         }
-        catch (OperationCanceledException) when (duration > 0)
+        catch (OperationCanceledException) when (duration > 0 && !interrupted)
         {
             output.Text("OK MONITOR duration_complete");
             return 0;

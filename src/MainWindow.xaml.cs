@@ -536,6 +536,10 @@ public partial class MainWindow : Window
             var result=await _optimizer.AutoOptimizeAsync(snapshot,requestElevation:true);
             Log(result.Title+": "+result.Message);
         }
+        catch(Exception ex)
+        {
+            Log("Auto optimize failed: "+ex.Message);
+        }
         finally
         {
             // _busy is cleared before the forced refresh so the refresh is not skipped.

@@ -25,14 +25,15 @@ public sealed class GameModeService
     {
         try
         {
-            _previousPowerScheme = ReadActiveScheme();
-            RunPowerCfg("/setactive SCHEME_MIN");
+            // A saved state means game mode is already on, so the plan it recorded is kept rather
+            // than the high-performance plan that is active now.
+            _previousPowerScheme = ReadPersistedState().scheme ?? ReadActiveScheme();
 
             if (selectedPid is int pid)
             {
                 using var process = Process.GetProcessById(pid);
-                // Critical processes are refused before their priority is touched, although the
-                // power plan has already been switched by this point.
+                // Critical processes are refused before their priority is touched, and before the
+                // power plan is switched.
                 if (MemoryCleanerService.IsCritical(process.ProcessName))
                 {
                     return new ActionResult(false, "Protected process", "Game Mode cannot boost a critical Windows process.");
@@ -41,6 +42,7 @@ public sealed class GameModeService
                 process.PriorityClass = ProcessPriorityClass.High;
                 BoostedPid = pid;
             }
+            RunPowerCfg("/setactive SCHEME_MIN");
 
             // The state is saved before IsActive is set, so a failure here leaves the mode marked
             // inactive and is reported through the catch.
