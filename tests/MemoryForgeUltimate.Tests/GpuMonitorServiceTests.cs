@@ -9,7 +9,17 @@ using Xunit;
 namespace MemoryForgeUltimate.Tests;
 
 [CollectionDefinition(nameof(WorkingDirectory), DisableParallelization = true)]
-public class WorkingDirectory;
+public class WorkingDirectory
+{
+    /// <summary>Writes a stand-in shell script, with the execute bit it needs on Linux.</summary>
+    public static void WriteScript(string path, string text)
+    {
+        File.WriteAllText(path, text);
+#pragma warning disable CA1416 // These tests run on Linux.
+        File.SetUnixFileMode(path, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+#pragma warning restore CA1416
+    }
+}
 
 [Collection(nameof(WorkingDirectory))]
 public class GpuMonitorServiceTests
@@ -22,12 +32,8 @@ public class GpuMonitorServiceTests
         {
             if (csv is not null)
             {
-                string script = Path.Combine(folder, "nvidia-smi.exe");
                 // The stand-in answers only the query the service asks for.
-                File.WriteAllText(script, "#!/bin/sh\ncase \"$1\" in --query-gpu=index,name,utilization.gpu,memory.used,memory.total,temperature.gpu) printf '" + csv + "' ;; esac\n");
-#pragma warning disable CA1416 // These tests run on Linux, where the script needs its execute bit.
-                File.SetUnixFileMode(script, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
-#pragma warning restore CA1416
+                WorkingDirectory.WriteScript(Path.Combine(folder, "nvidia-smi.exe"), "#!/bin/sh\ncase \"$1\" in --query-gpu=index,name,utilization.gpu,memory.used,memory.total,temperature.gpu) printf '" + csv + "' ;; esac\n");
             }
             Directory.SetCurrentDirectory(folder);
             return await new GpuMonitorService().CaptureAsync();
