@@ -448,7 +448,7 @@ public partial class MainWindow : Window
         try
         {
             // result stays null if this throws, and the overlay then reports FAILED.
-            result=await _cleaner.ClearRamAsync(cache,administratorTrim:true);
+            result=await _cleaner.ClearRamAsync(cache,requestElevation:true);
             Log($"{result.Title}: {result.Message} Measured available RAM gain: {result.FreedMb:N0} MB.");
             OptimizationProgressText.Text=result.Success
                 ? $"Complete • {result.FreedMb:N0} MB measured gain"

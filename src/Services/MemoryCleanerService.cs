@@ -43,14 +43,14 @@ public sealed class MemoryCleanerService
 
     public static bool IsCritical(string processName) => CriticalProcesses.Contains(processName);
 
-    public Task<ActionResult> ClearRamAsync(bool cache, bool administratorTrim) => Task.Run(() =>
+    public Task<ActionResult> ClearRamAsync(bool cache, bool requestElevation) => Task.Run(() =>
     {
         // Runs on the thread pool, so overlays on the calling UI thread keep moving.
         ulong before = SystemMonitorService.ReadAvailableRamBytes();
         bool administrator = IsAdministrator;
         bool success;
         string message;
-        if (cache && administratorTrim && !administrator)
+        if (cache && requestElevation && !administrator)
         {
             (success, message) = RunElevatedClean();
         }
