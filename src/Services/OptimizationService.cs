@@ -70,7 +70,7 @@ public sealed class OptimizationService
         // and the MB it gained.
         await Step(1, "Safe working-set trim", async () => { var r = await _cleaner.ClearRamAsync(false, requestElevation); return (r.Success ? "ACTION" : "PARTIAL", $"{r.Message} Available RAM gain: {r.FreedMb:N0} MB."); });
         await Step(2, "High-memory process scan", () => Task.FromResult(("ANALYSIS", $"{processes.Count(p => p.MemoryMb >= 500)} processes currently use at least 500 MB.")));
-        await Step(3, "Critical-process protection audit", () => Task.FromResult((("VERIFIED"), "Critical Windows processes are protected from termination; inaccessible or protected processes are safely reported during working-set sweeps.")));
+        await Step(3, "Critical-process protection audit", () => Task.FromResult(("VERIFIED", "Critical Windows processes are protected from termination; inaccessible or protected processes are safely reported during working-set sweeps.")));
         await Step(4, "Standby cache purge", async () => { var r = await _cleaner.ClearRamAsync(true, requestElevation); return (r.Success ? "ACTION" : "NEEDS ADMIN", r.Message); });
         // Bytes are divided by 1024 three times to give GB, so 8,589,934,592 bytes shows as 8.0
         // GB.

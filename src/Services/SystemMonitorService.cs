@@ -128,8 +128,7 @@ public sealed class SystemMonitorService
     {
         if (!GetSystemTimes(out var i, out var k, out var u)) return 0;
         // GetSystemTimes' kernel time includes idle time, so busy = kernel + user − idle; kernel
-        // 600, user 400 and idle 700 give (1000 − 300... ) that is, a total of 1000 with 300 busy,
-        // which is 30%.
+        // 600, user 400 and idle 700 give a total of 1000 with 300 busy, which is 30%.
         ulong idle=i.Value-_lastIdle, kernel=k.Value-_lastKernel, user=u.Value-_lastUser; _lastIdle=i.Value; _lastKernel=k.Value; _lastUser=u.Value; ulong total=kernel+user;
         return total == 0 ? 0 : Math.Clamp((total-idle)*100.0/total,0,100);
     }
